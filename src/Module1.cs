@@ -1,13 +1,22 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 /// <summary>
 /// The program's module-level functions: its start, its raw memory blocks and the rnp2to191
-/// generator.
+/// generator. The blocks that are never released through delete are released when the module
+/// unloads.
 /// </summary>
 internal static class Module1
 {
+  private static readonly HashSet<IntPtr> blocks = new HashSet<IntPtr>();
+
+  static Module1()
+  {
+    CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(new EventHandler(ReleaseBlocks));
+  }
+
   [STAThread]
   private static void Main()
   {
@@ -19,12 +28,25 @@ internal static class Module1
   /// </summary>
   internal static unsafe void* @new(uint size)
   {
-    return Marshal.AllocHGlobal((IntPtr)size).ToPointer();
+    IntPtr p = Marshal.AllocHGlobal((IntPtr)size);
+    blocks.Add(p);
+    return p.ToPointer();
   }
 
   internal static unsafe void delete(void* p)
   {
+    blocks.Remove((IntPtr)p);
     Marshal.FreeHGlobal((IntPtr)p);
+  }
+
+  /// <summary>
+  /// Releases every block from @new that delete has not released, once even if it runs twice.
+  /// </summary>
+  private static void ReleaseBlocks(object sender, EventArgs e)
+  {
+    foreach (IntPtr p in blocks)
+      Marshal.FreeHGlobal(p);
+    blocks.Clear();
   }
 
   /// <summary>
