@@ -31,11 +31,17 @@ namespace SamplingFromHistogram
       InitializeComponent();
     }
 
-    protected override void Dispose(bool disposing)
+    protected override unsafe void Dispose(bool disposing)
     {
       if (disposing && components != null)
       {
         components.Dispose();
+      }
+      // Only on the form's own thread; the module releases at unload what an undisposed form kept.
+      if (disposing)
+      {
+        Module1.delete((void*)rn);
+        rn = null;
       }
       base.Dispose(disposing);
     }
@@ -191,6 +197,8 @@ namespace SamplingFromHistogram
       pictureBox1.Left = 0;
       pictureBox1.Width = ClientSize.Width;
       pictureBox1.Height = ph;
+      if (pictureBox1.Image != null)
+        pictureBox1.Image.Dispose();
       pictureBox1.Image = new Bitmap(pw, ph);
 
       Graphics graphics = Graphics.FromImage(pictureBox1.Image);
@@ -269,7 +277,7 @@ namespace SamplingFromHistogram
             graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), (float)(ypos(1.4)));
           }
 
-          double* p = (double*)(Module1.@new((uint)(n * sizeof (double))));
+          double* p = (double*)(Module1.@new(checked((uint)n * sizeof (double))));
 
           for (int i = 0; i < n; ++i)
             p[i] = Module1.bw(rn, 50, 10);
@@ -289,6 +297,7 @@ namespace SamplingFromHistogram
           sum = 0;
           for (int i = 0; i < n; ++i)
             sum += sqr(p[i] - mean);
+          Module1.delete(p);
           // This divides by n, giving the population form. The variance text divides the same sum
           // by n - 1.
           double stdDev = Math.Sqrt(sum / n);

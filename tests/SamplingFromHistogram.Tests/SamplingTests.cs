@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -43,6 +44,8 @@ public unsafe class SamplingTests
     using (var form = new MyForm())
     {
       form.Show();
+      var blocks = (HashSet<IntPtr>)typeof(Module1).GetField("blocks", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+      int live = blocks.Count;
       Call(form, "buttonSample_Click");
       for (int i = 0; i < 10; ++i)
         Module1.bw(&fresh, 50, 10);
@@ -77,6 +80,12 @@ public unsafe class SamplingTests
           for (int py = line.Item2; py < line.Item2 + sf.Height; ++py)
             Assert.Equal(expected.GetPixel(px, py), image.GetPixel(px, py));
       }
+      // Each click releases its sample.
+      Assert.Equal(live, blocks.Count);
+
+      // A size past what a block can hold is refused before any value is written.
+      ((TextBox)Field(form, "textBox1")).Text = "536870912";
+      Assert.Throws<OverflowException>(() => ((Button)Field(form, "buttonSample")).PerformClick());
     }
   }
 
