@@ -53,7 +53,7 @@ internal static class Module1
   /// Constructs the generator in place with MRG32k3a's usual seed, all six values 12345, so that
   /// a run can be repeated.
   /// </summary>
-  internal static unsafe rnp2to191.RNP2to191* br(rnp2to191.RNP2to191* self)
+  internal static unsafe rnp2to191.RNP2to191* ConstructGenerator(rnp2to191.RNP2to191* self)
   {
     self->s10 = self->s11 = self->s12 = 12345;
     self->s20 = self->s21 = self->s22 = 12345;
@@ -64,7 +64,7 @@ internal static class Module1
   /// The next normally distributed value with mean mu and standard deviation sigma, by the
   /// Box-Muller method from two MRG32k3a uniforms in (0, 1).
   /// </summary>
-  internal static unsafe double bw(rnp2to191.RNP2to191* self, double mu, double sigma)
+  internal static unsafe double NextNormal(rnp2to191.RNP2to191* self, double mu, double sigma)
   {
     const double m1 = 4294967087.0, m2 = 4294944443.0;
     double* u = stackalloc double[2];

@@ -163,8 +163,8 @@ namespace SamplingFromHistogram
 
     /// <summary>
     /// Runs once at form load, so the object behind rn exists before any Sample click. If
-    /// allocation returns null, rn stays null. If Module1.br throws, constructed is still false and
-    /// the raw block is released, so nothing leaks on a failed construction.
+    /// allocation returns null, rn stays null. If Module1.ConstructGenerator throws, constructed is
+    /// still false and the raw block is released, so nothing leaks on a failed construction.
     /// </summary>
     private unsafe void MyForm_Load(object sender, EventArgs e)
     {
@@ -172,9 +172,9 @@ namespace SamplingFromHistogram
       bool constructed = false;
       try
       {
-        rn = (mem != null) ? Module1.br(mem) : null;
-        // Set only after br returns, so the finally block frees mem only when construction did not
-        // finish.
+        rn = (mem != null) ? Module1.ConstructGenerator(mem) : null;
+        // Set only after ConstructGenerator returns, so the finally block frees mem only when
+        // construction did not finish.
         constructed = true;
       }
       finally
@@ -280,7 +280,7 @@ namespace SamplingFromHistogram
           double* p = (double*)(Module1.@new(checked((uint)n * sizeof (double))));
 
           for (int i = 0; i < n; ++i)
-            p[i] = Module1.bw(rn, 50, 10);
+            p[i] = Module1.NextNormal(rn, 50, 10);
 
           Pen pen2 = new Pen(Color.Blue, 2);
           for (int i = 0; i < n; ++i)

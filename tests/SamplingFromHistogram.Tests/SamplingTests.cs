@@ -40,7 +40,7 @@ public unsafe class SamplingTests
   public void SampleDrawsNValuesAndWritesTheirStatistics()
   {
     RNP2to191 fresh;
-    Module1.br(&fresh);
+    Module1.ConstructGenerator(&fresh);
     using (var form = new MyForm())
     {
       form.Show();
@@ -48,12 +48,12 @@ public unsafe class SamplingTests
       int live = blocks.Count;
       Call(form, "buttonSample_Click");
       for (int i = 0; i < 10; ++i)
-        Module1.bw(&fresh, 50, 10);
+        Module1.NextNormal(&fresh, 50, 10);
       // The second click goes on from where the generator was.
       Call(form, "buttonSample_Click");
       var p = new double[10];
       for (int i = 0; i < 10; ++i)
-        p[i] = Module1.bw(&fresh, 50, 10);
+        p[i] = Module1.NextNormal(&fresh, 50, 10);
 
       var image = (Bitmap)((PictureBox)Field(form, "pictureBox1")).Image;
       Func<double, int> ypos = y => (int)Call(form, "ypos", y);
@@ -95,7 +95,7 @@ public unsafe class SamplingTests
   public void SampleWithAWrongNShowsTheMessageAndSamplesNothing(string n)
   {
     RNP2to191 fresh;
-    Module1.br(&fresh);
+    Module1.ConstructGenerator(&fresh);
     using (var form = new MyForm())
     {
       form.Show();
@@ -131,13 +131,13 @@ public unsafe class SamplingTests
   public void GeneratorRepeatsFromItsSeedAndIsNormal()
   {
     RNP2to191 a, b;
-    Module1.br(&a);
-    Module1.br(&b);
+    Module1.ConstructGenerator(&a);
+    Module1.ConstructGenerator(&b);
     var values = new double[20000];
     for (int i = 0; i < values.Length; ++i)
     {
-      values[i] = Module1.bw(&a, 50, 10);
-      Assert.Equal(values[i], Module1.bw(&b, 50, 10));
+      values[i] = Module1.NextNormal(&a, 50, 10);
+      Assert.Equal(values[i], Module1.NextNormal(&b, 50, 10));
     }
     double mean = values.Average();
     Assert.InRange(mean, 49.5, 50.5);
