@@ -40,7 +40,7 @@ namespace SamplingFromHistogram
       // Only on the form's own thread; the module releases at unload what an undisposed form kept.
       if (disposing)
       {
-        Module1.delete((void*)rn);
+        Module1.delete(rn);
         rn = null;
       }
       base.Dispose(disposing);
@@ -180,7 +180,7 @@ namespace SamplingFromHistogram
       finally
       {
         if (!constructed)
-          Module1.delete((void*)mem);
+          Module1.delete(mem);
       }
     }
 
@@ -225,28 +225,28 @@ namespace SamplingFromHistogram
         string msg = "0";
         // The font height is one tenth of the y0..y1 band, so the text scales with the window. A
         // 200 px band gives 20 px text.
-        Font font = new System.Drawing.Font("ＭＳ ゴシック", (float)(ypos(0) - ypos(0.1)),
+        Font font = new System.Drawing.Font("ＭＳ ゴシック", ypos(0) - ypos(0.1),
            System.Drawing.GraphicsUnit.Pixel);
         Brush brush = new SolidBrush(Color.Black);
         SizeF sf = graphics.MeasureString(msg, font);  // 文字列の大きさを得る
-        float x = (float)(xpos0to100(0));
-        graphics.DrawString(msg, font, brush, x - (sf.Width * 0.5f), (float)(ypos(-0.07)));
+        float x = xpos0to100(0);
+        graphics.DrawString(msg, font, brush, x - (sf.Width * 0.5f), ypos(-0.07));
       }
       {
         string msg = "50";
-        Font font = new System.Drawing.Font("ＭＳ ゴシック", (float)(ypos(0) - ypos(0.1)),
+        Font font = new System.Drawing.Font("ＭＳ ゴシック", ypos(0) - ypos(0.1),
            System.Drawing.GraphicsUnit.Pixel);
         SizeF sf = graphics.MeasureString(msg, font);  // 文字列の大きさを得る
-        float x = (float)(xpos0to100(50));
-        graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), (float)(ypos(-0.07)));
+        float x = xpos0to100(50);
+        graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), ypos(-0.07));
       }
       {
         string msg = "100";
-        Font font = new System.Drawing.Font("ＭＳ ゴシック", (float)(ypos(0) - ypos(0.1)),
+        Font font = new System.Drawing.Font("ＭＳ ゴシック", ypos(0) - ypos(0.1),
            System.Drawing.GraphicsUnit.Pixel);
         SizeF sf = graphics.MeasureString(msg, font);  // 文字列の大きさを得る
-        float x = (float)(xpos0to100(100));
-        graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), (float)(ypos(-0.07)));
+        float x = xpos0to100(100);
+        graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), ypos(-0.07));
       }
 
       pen.Width = 3;
@@ -270,11 +270,11 @@ namespace SamplingFromHistogram
         {
           {
             string msg = "μ = 50      σ = 10";
-            Font font = new System.Drawing.Font("Times New Roman", (float)(ypos(0) - ypos(0.2)),
+            Font font = new System.Drawing.Font("Times New Roman", ypos(0) - ypos(0.2),
                System.Drawing.GraphicsUnit.Pixel);
             SizeF sf = graphics.MeasureString(msg, font);  // 文字列の大きさを得る
-            float x = (float)(xpos0to100(50));
-            graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), (float)(ypos(1.4)));
+            float x = xpos0to100(50);
+            graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), ypos(1.4));
           }
 
           double* p = (double*)(Module1.@new(checked((uint)n * sizeof (double))));
@@ -303,20 +303,20 @@ namespace SamplingFromHistogram
           double stdDev = Math.Sqrt(sum / n);
           {
             string msg = "平均値 = " + mean.ToString("F2") + "     サンプル数 N = " + n.ToString();
-            Font font = new System.Drawing.Font("ＭＳ ゴシック", (float)(ypos(0) - ypos(0.15)),
+            Font font = new System.Drawing.Font("ＭＳ ゴシック", ypos(0) - ypos(0.15),
                System.Drawing.GraphicsUnit.Pixel);
             SizeF sf = graphics.MeasureString(msg, font);  // 文字列の大きさを得る
-            float x = (float)(xpos0to100(50));
-            graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), (float)(ypos(-0.3)));
+            float x = xpos0to100(50);
+            graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), ypos(-0.3));
           }
 
           {
             string msg = "標準偏差 = " + stdDev.ToString("F2") + "     不偏分散 = " + (sum / (n - 1)).ToString("F2");
-            Font font = new System.Drawing.Font("ＭＳ ゴシック", (float)(ypos(0) - ypos(0.15)),
+            Font font = new System.Drawing.Font("ＭＳ ゴシック", ypos(0) - ypos(0.15),
                System.Drawing.GraphicsUnit.Pixel);
             SizeF sf = graphics.MeasureString(msg, font);  // 文字列の大きさを得る
-            float x = (float)(xpos0to100(50));
-            graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), (float)(ypos(-0.6)));
+            float x = xpos0to100(50);
+            graphics.DrawString(msg, font, Brushes.Black, x - (sf.Width * 0.5f), ypos(-0.6));
           }
         }
       }
