@@ -10,13 +10,6 @@ using System.Runtime;
 
 namespace CrtImplementationDetails
 {
-  using System.Runtime.CompilerServices;
-  using System.Diagnostics.CodeAnalysis;
-  using Microsoft.Win32.SafeHandles;
-  using System;
-  using System.Security;
-  using System.Threading;
-
   /// <summary>
   /// A stack of handlers that run when the AppDomain unloads or the process exits. The Stack
   /// enumerator yields the newest first, so handlers run in reverse order of registration.
